@@ -25,6 +25,7 @@ namespace vaprosim737
             //clean
             File.WriteAllText(FILE_PATH, string.Empty);
             sw = File.AppendText(FILE_PATH);
+            sw.AutoFlush = true;
          }
         public static void Write(String message)
         {
