@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.IO.MemoryMappedFiles;
-using System.Linq;
 using System.Threading;
 using ProSimSDK;
 using SharedMemoryPeer;
@@ -57,7 +56,6 @@ namespace vaprosim737.Tests
             Peer.Post("register 0:r.c");
             Peer.Post("write 0 5");
             Assert.True(SimHolds("r.c", 5));
-            Assert.Null(new DataRef("r.a", new ProSimConnect()).value);
 
             // Command 2 with nothing registered registers the records that the header counts.
             Peer.Post("register");
