@@ -29,7 +29,7 @@ namespace vaprosim737
          }
         public static void Write(String message)
         {
-            sw.WriteLine(message);
+            lock (sw) { sw.WriteLine(message); }
           if (Debugger.IsAttached) { Console.WriteLine(message); }
         }
     }
@@ -141,13 +141,13 @@ namespace vaprosim737
                                 if (charbuff[idx] == 0) { break; }
 
                             }
-                            if (idx<64){ sdataref = UTF8Encoding.UTF8.GetString(charbuff, 0, idx); }
+                            sdataref = UTF8Encoding.UTF8.GetString(charbuff, 0, idx);
 
                             dataref = new DataRef(sdataref, 100, connection);
                             // Only type 0 records are watched for changes. Other types are
                             // registered just to be written by index.
-                            if (datans == 0) { dataref.onDataChange += new DataRef.onDataChangeDelegate(dataRef_onDataChange); }
                             datarefs.Add(dataref);
+                            if (datans == 0) { dataref.onDataChange += new DataRef.onDataChangeDelegate(dataRef_onDataChange); }
                             FileLog.Write("Register " + dataref.name.ToString()+"["+count.ToString()+"]");
                         }
                     }
@@ -190,10 +190,11 @@ namespace vaprosim737
                             if (idx < 64) { sdataref = UTF8Encoding.UTF8.GetString(charbuff, 0, idx); }
                             else
                             {
-                                // A name without a terminator inside 64 bytes is ignored.
+                                // A name without a terminator inside 64 bytes is ignored, and its command
+                                // cleared.
+                                acessor.Write(OFFSET_CMD, cmd);
                                 continue;
                             }
-                            dataref = new DataRef(sdataref, connection);
                             datavalue = acessor.ReadInt32(OFFSET_WRVALUE);
                             int sabs = Math.Abs(datavalue);
                             //Check for V2 changes from XPUIPC v2 bad precision
@@ -206,7 +207,9 @@ namespace vaprosim737
                             
                             acessor.Write(OFFSET_CMD, cmd);
                             FileLog.Write(sdataref + " = " + datavalue);
+                            dataref = new DataRef(sdataref, connection);
                             dataref.value = datavalue;
+                            dataref.Dispose();
                         }
                         catch (Exception e)
                         {
@@ -261,7 +264,8 @@ namespace vaprosim737
                     value = Convert.ToInt32(dataRef.value.ToString());
                 }
                 FileLog.Write(dataRef.name +"  " + value);
-                acessor.Write((OFFSET_DATAREF + (index * DATAREF_SZ) + OFFSET_VALUE), value);
+                // A change of a point no longer in the list is dropped.
+                if (index >= 0) { acessor.Write((OFFSET_DATAREF + (index * DATAREF_SZ) + OFFSET_VALUE), value); }
             }
             catch (Exception e)
             {

@@ -90,6 +90,10 @@ namespace vaprosim737.Tests
             Assert.True(SimHolds("d.a", 100));
             Peer.Post("direct d.b 5");
             Assert.True(SimHolds("d.b", 5));
+
+            // A name that fills all 64 bytes, with no terminator, is dropped and its command cleared.
+            Peer.Post("direct " + new string('d', 64) + " 5");
+            Assert.Equal(0, View.ReadInt32(0));
         }
 
         [Fact]
