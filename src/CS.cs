@@ -182,6 +182,8 @@ namespace vaprosim737
                             // This command takes its name from the first record slot only. It
                             // creates a temporary data point, not added to the list.
                             acessor.ReadArray(OFFSET_DATAREF + OFFSET_NAME, charbuff, 0, 64);
+                            datavalue = acessor.ReadInt32(OFFSET_WRVALUE);
+                            acessor.Write(OFFSET_CMD, cmd);
                             for (idx = 0; idx < 64; idx++)
                             {
                                 if (charbuff[idx] == 0) { break; }
@@ -190,12 +192,10 @@ namespace vaprosim737
                             if (idx < 64) { sdataref = UTF8Encoding.UTF8.GetString(charbuff, 0, idx); }
                             else
                             {
-                                // A name without a terminator inside 64 bytes is ignored, and its command
-                                // cleared.
-                                acessor.Write(OFFSET_CMD, cmd);
+                                // A name without a terminator inside 64 bytes is ignored.
                                 continue;
                             }
-                            datavalue = acessor.ReadInt32(OFFSET_WRVALUE);
+                            dataref = new DataRef(sdataref, connection);
                             int sabs = Math.Abs(datavalue);
                             //Check for V2 changes from XPUIPC v2 bad precision
                             if ((sabs>1) &&(sabs <5))
@@ -205,9 +205,7 @@ namespace vaprosim737
                             }
 
                             
-                            acessor.Write(OFFSET_CMD, cmd);
                             FileLog.Write(sdataref + " = " + datavalue);
-                            dataref = new DataRef(sdataref, connection);
                             dataref.value = datavalue;
                             dataref.Dispose();
                         }
