@@ -38,7 +38,7 @@ namespace vaprosim737
         static List<DataRef> datarefs;
 
         static MemoryMappedFile mmf;
-        static MemoryMappedViewAccessor acessor;
+        static MemoryMappedViewAccessor accessor;
         /// <summary>
         /// Header layout, 16 bytes of int32: command, record count, write index, write value.
         /// Records start after it.
@@ -105,11 +105,11 @@ namespace vaprosim737
                             continue;
                         }
 
-                        acessor = mmf.CreateViewAccessor();
+                        accessor = mmf.CreateViewAccessor();
 
                     }
 
-                    cmd = acessor.ReadInt32(OFFSET_CMD);
+                    cmd = accessor.ReadInt32(OFFSET_CMD);
                     //recover last command state
                     if (cmd == 2 && datarefs.Count==0)
                     {
@@ -128,14 +128,14 @@ namespace vaprosim737
                         datarefs.Clear();
 
                         cmd = 0;
-                        drsize = acessor.ReadInt32(OFFSET_SIZE);
+                        drsize = accessor.ReadInt32(OFFSET_SIZE);
                         // The command word is cleared right after its arguments are read, so the
                         // other program can post the next one.
-                        acessor.Write(OFFSET_CMD, cmd);
+                        accessor.Write(OFFSET_CMD, cmd);
                         for (int count = 0; count < drsize; count++)
                         {
-                            datans = acessor.ReadByte(OFFSET_DATAREF + DATAREF_SZ * count);
-                            acessor.ReadArray(OFFSET_DATAREF + (DATAREF_SZ * count + 1), charbuff, 0, 64);
+                            datans = accessor.ReadByte(OFFSET_DATAREF + DATAREF_SZ * count);
+                            accessor.ReadArray(OFFSET_DATAREF + (DATAREF_SZ * count + 1), charbuff, 0, 64);
                             for (idx = 0; idx < 64; idx++)
                             {
                                 if (charbuff[idx] == 0) { break; }
@@ -158,9 +158,9 @@ namespace vaprosim737
 
                         // The index is a position in the registration list. An out-of-range index
                         // throws and is only logged.
-                        dataindex = acessor.ReadInt32(OFFSET_WRINDEX);
-                        datavalue = acessor.ReadInt32(OFFSET_WRVALUE);
-                        acessor.Write(OFFSET_CMD, cmd);
+                        dataindex = accessor.ReadInt32(OFFSET_WRINDEX);
+                        datavalue = accessor.ReadInt32(OFFSET_WRVALUE);
+                        accessor.Write(OFFSET_CMD, cmd);
                         try
                         {
                             DataRef dr = datarefs.ElementAt(dataindex);
@@ -181,9 +181,9 @@ namespace vaprosim737
                         {
                             // This command takes its name from the first record slot only. It
                             // creates a temporary data point, not added to the list.
-                            acessor.ReadArray(OFFSET_DATAREF + OFFSET_NAME, charbuff, 0, 64);
-                            datavalue = acessor.ReadInt32(OFFSET_WRVALUE);
-                            acessor.Write(OFFSET_CMD, cmd);
+                            accessor.ReadArray(OFFSET_DATAREF + OFFSET_NAME, charbuff, 0, 64);
+                            datavalue = accessor.ReadInt32(OFFSET_WRVALUE);
+                            accessor.Write(OFFSET_CMD, cmd);
                             for (idx = 0; idx < 64; idx++)
                             {
                                 if (charbuff[idx] == 0) { break; }
@@ -263,7 +263,7 @@ namespace vaprosim737
                 }
                 FileLog.Write(dataRef.name +"  " + value);
                 // A change of a point no longer in the list is dropped.
-                if (index >= 0) { acessor.Write((OFFSET_DATAREF + (index * DATAREF_SZ) + OFFSET_VALUE), value); }
+                if (index >= 0) { accessor.Write((OFFSET_DATAREF + (index * DATAREF_SZ) + OFFSET_VALUE), value); }
             }
             catch (Exception e)
             {
