@@ -73,7 +73,7 @@ namespace vaprosim737
 
             int cmd;
             int drsize;
-            int datans, dataindex, datavalue;
+            int datatype, dataindex, datavalue;
             try
             {
                 FileLog.Write("Connecting to ProSim737 System");
@@ -134,7 +134,7 @@ namespace vaprosim737
                         accessor.Write(OFFSET_CMD, cmd);
                         for (int count = 0; count < drsize; count++)
                         {
-                            datans = accessor.ReadByte(OFFSET_DATAREF + DATAREF_SZ * count);
+                            datatype = accessor.ReadByte(OFFSET_DATAREF + DATAREF_SZ * count);
                             accessor.ReadArray(OFFSET_DATAREF + (DATAREF_SZ * count + 1), charbuff, 0, 64);
                             for (idx = 0; idx < 64; idx++)
                             {
@@ -147,7 +147,7 @@ namespace vaprosim737
                             // Only type 0 records are watched for changes. Other types are
                             // registered just to be written by index.
                             datarefs.Add(dataref);
-                            if (datans == 0) { dataref.onDataChange += new DataRef.onDataChangeDelegate(dataRef_onDataChange); }
+                            if (datatype == 0) { dataref.onDataChange += new DataRef.onDataChangeDelegate(dataRef_onDataChange); }
                             FileLog.Write("Register " + dataref.name.ToString()+"["+count.ToString()+"]");
                         }
                     }
