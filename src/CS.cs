@@ -148,7 +148,7 @@ namespace vaprosim737
                             // registered just to be written by index.
                             datarefs.Add(dataref);
                             if (datatype == 0) { dataref.onDataChange += new DataRef.onDataChangeDelegate(dataRef_onDataChange); }
-                            FileLog.Write("Register " + dataref.name.ToString()+"["+count.ToString()+"]");
+                            FileLog.Write("Register " + dataref.name+"["+count.ToString()+"]");
                         }
                     }
 
@@ -240,8 +240,6 @@ namespace vaprosim737
 
         static void dataRef_onDataChange(DataRef dataRef)
         {
-            string name = dataRef.name;
-
             FileLog.Write(dataRef.name +"  " + dataRef.value);
 
             try
