@@ -55,7 +55,7 @@ namespace vaprosim737
         /// </summary>
         const int OFFSET_TYPE = 0; //1 byte
         const int OFFSET_NAME = 1; //64 bytes
-        const int OFFSET_VALUE = 1 + 64; //float
+        const int OFFSET_VALUE = 1 + 64; //int32
         const int DATAREF_SZ = 73;
 
         static void Main(string[] args)
@@ -135,7 +135,7 @@ namespace vaprosim737
                         for (int count = 0; count < drsize; count++)
                         {
                             datatype = accessor.ReadByte(OFFSET_DATAREF + DATAREF_SZ * count);
-                            accessor.ReadArray(OFFSET_DATAREF + (DATAREF_SZ * count + 1), charbuff, 0, 64);
+                            accessor.ReadArray(OFFSET_DATAREF + DATAREF_SZ * count + OFFSET_NAME, charbuff, 0, 64);
                             for (idx = 0; idx < 64; idx++)
                             {
                                 if (charbuff[idx] == 0) { break; }
